@@ -1,0 +1,18 @@
+using Microsoft.Web.WebView2.Core;
+
+namespace SmartManager.Services;
+
+/// <summary>WebView2 공용 환경과, 프로그램 옆 Assets 폴더를 가상 호스트로 여는 설정.</summary>
+public static class WebViewHelper
+{
+    public const string AssetBaseUrl = "http://assets.smartmanager";
+    private static Task<CoreWebView2Environment>? _env;
+
+    public static Task<CoreWebView2Environment> GetEnvironmentAsync() =>
+        _env ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartManager", "WebView2"));
+
+    public static void SetupAssetHost(CoreWebView2 web) =>
+        web.SetVirtualHostNameToFolderMapping("assets.smartmanager",
+            Path.Combine(AppContext.BaseDirectory, "Assets"), CoreWebView2HostResourceAccessKind.Allow);
+}
