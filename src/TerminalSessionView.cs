@@ -79,6 +79,7 @@ public class TerminalSessionView : UserControl, ISessionView
         _backend.DataReceived += data => Dispatcher.BeginInvoke(() => PostOut(data));
         _backend.Closed += msg => Dispatcher.BeginInvoke(() =>
         {
+            _connected = false;
             WriteLine($"\r\n\x1b[91m{msg}\x1b[0m\r\n");
         });
 

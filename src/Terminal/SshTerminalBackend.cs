@@ -26,11 +26,30 @@ public class SshTerminalBackend : ITerminalBackend, IDisposable
         _client.KeepAliveInterval = TimeSpan.FromSeconds(30);
         _client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(5);
         _client.ErrorOccurred += (_, e) => Closed?.Invoke("SSH 오류: " + e.Exception.Message);
+        _client.HostKeyReceived += (_, e) => e.CanTrust = TrustHostKey(e.FingerPrintSHA256);
 
         _client.Connect();   // 동기 — 호출한 스레드에서 대기
         _shell = _client.CreateShellStream("xterm-256color", (uint)cols, (uint)rows, 0, 0, 8192);
-        _shell.DataReceived += (_, e) => DataReceived?.Invoke(e.Data);
+        // 이벤트 대신 스트림을 읽는다 — DataReceived 는 구독 전에 도착한 첫 출력(MOTD, 프롬프트)을 놓친다.
+        var shell = _shell;
+        new Thread(() =>
+        {
+            var buf = new byte[8192];
+            for (int n; (n = shell.Read(buf, 0, buf.Length)) > 0;) DataReceived?.Invoke(buf[..n]);
+        }) { IsBackground = true }.Start();
         _shell.Closed += (_, _) => Closed?.Invoke("SSH 세션이 종료되었습니다.");
+    }
+
+    /// <summary>처음 본 서버 키는 known_hosts 에 저장하고, 저장된 서버는 같은 키일 때만 믿는다.</summary>
+    private bool TrustHostKey(string fingerprint)
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartManager", "known_hosts");
+        var entry = $"[{_conn.Host}]:{_conn.Port} SHA256:";
+        var known = File.Exists(path) ? File.ReadLines(path).FirstOrDefault(l => l.StartsWith(entry)) : null;
+        if (known is not null) return known == entry + fingerprint;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.AppendAllText(path, entry + fingerprint + Environment.NewLine);
+        return true;
     }
 
     public void Send(byte[] data)

@@ -45,6 +45,24 @@ public class SshTerminalBackendTests
     }
 
     [Fact]
+    public void ChangedHostKeyIsRefused()
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartManager", "known_hosts");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var saved = File.Exists(path) ? File.ReadAllText(path) : null;
+        File.WriteAllText(path, "[127.0.0.1]:2222 SHA256:AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA\n");
+        try
+        {
+            using var ssh = new SshTerminalBackend(Conn("smtest-pw"));
+            Assert.ThrowsAny<Exception>(() => ssh.Connect(80, 24));
+        }
+        finally
+        {
+            if (saved is null) File.Delete(path); else File.WriteAllText(path, saved);
+        }
+    }
+
+    [Fact]
     public void EmptyPasswordStaysEmpty()
     {
         Assert.Equal("", ConnectionStore.EncryptPassword(""));
