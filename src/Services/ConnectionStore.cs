@@ -9,14 +9,17 @@ namespace SmartManager.Services;
 /// </summary>
 public static class ConnectionStore
 {
+    /// <summary>프로그램의 사용자별 데이터 폴더(로컬 앱 데이터의 SmartManager).</summary>
+    public static readonly string DataDir =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartManager");
+
     private static readonly Lazy<byte[]> _key = new(LoadKey);
 
     private static byte[] LoadKey()
     {
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartManager");
-        var path = Path.Combine(dir, "key.bin");
+        var path = Path.Combine(DataDir, "key.bin");
         if (File.Exists(path)) return File.ReadAllBytes(path);
-        Directory.CreateDirectory(dir);
+        Directory.CreateDirectory(DataDir);
         var key = RandomNumberGenerator.GetBytes(32);
         File.WriteAllBytes(path, key);
         return key;

@@ -9,8 +9,7 @@ public static class WebViewHelper
     private static Task<CoreWebView2Environment>? _env;
 
     public static Task<CoreWebView2Environment> GetEnvironmentAsync() =>
-        _env ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartManager", "WebView2"));
+        _env ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(ConnectionStore.DataDir, "WebView2"));
 
     public static void SetupAssetHost(CoreWebView2 web) =>
         web.SetVirtualHostNameToFolderMapping("assets.smartmanager",

@@ -43,11 +43,11 @@ public class SshTerminalBackend : ITerminalBackend, IDisposable
     /// <summary>처음 본 서버 키는 known_hosts 에 저장하고, 저장된 서버는 같은 키일 때만 믿는다.</summary>
     private bool TrustHostKey(string fingerprint)
     {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartManager", "known_hosts");
+        var path = Path.Combine(ConnectionStore.DataDir, "known_hosts");
         var entry = $"[{_conn.Host}]:{_conn.Port} SHA256:";
         var known = File.Exists(path) ? File.ReadLines(path).FirstOrDefault(l => l.StartsWith(entry)) : null;
         if (known is not null) return known == entry + fingerprint;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(ConnectionStore.DataDir);
         File.AppendAllText(path, entry + fingerprint + Environment.NewLine);
         return true;
     }

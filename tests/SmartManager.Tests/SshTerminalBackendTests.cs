@@ -47,8 +47,8 @@ public class SshTerminalBackendTests
     [Fact]
     public void ChangedHostKeyIsRefused()
     {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartManager", "known_hosts");
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var path = Path.Combine(ConnectionStore.DataDir, "known_hosts");
+        Directory.CreateDirectory(ConnectionStore.DataDir);
         var saved = File.Exists(path) ? File.ReadAllText(path) : null;
         File.WriteAllText(path, "[127.0.0.1]:2222 SHA256:AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA\n");
         try
