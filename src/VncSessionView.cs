@@ -42,7 +42,7 @@ public class VncSessionView : UserControl, ISessionView
             await _web.EnsureCoreWebView2Async(env);
             WebViewHelper.SetupAssetHost(_web.CoreWebView2);
             _web.CoreWebView2.WebMessageReceived += OnWebMessage;
-            _web.CoreWebView2.Navigate("http://assets.smartmanager/novnc/vnc.html");
+            _web.CoreWebView2.Navigate(WebViewHelper.AssetBaseUrl + "/novnc/vnc.html");
         }
         catch (Exception ex)
         {
