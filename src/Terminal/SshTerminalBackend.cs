@@ -1,5 +1,4 @@
 using SmartManager.Services;
-using SmartManager.Sessions.Terminal;
 using SmartManager.Models;
 using Renci.SshNet;
 
